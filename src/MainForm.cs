@@ -168,6 +168,11 @@ namespace CertFileTransfer2
                 SocketDownloadClient client = new SocketDownloadClient(new FileInfo(sendFile), item.Text, DevicePort, sendServer, ref item);
                 client.StartClientConnection();
             }
+            Invoke(new MethodInvoker(EnableSend));
+        }
+
+        private void EnableSend()
+        {
             buttonSend.Enabled = true;
         }
     }

@@ -45,28 +45,23 @@ namespace CertFileTransfer2
             NetworkStream ns = null;
             Thread t_server = null;
 
-            // Turns off cross-thread checks so this code and the server thread can write to the
-            // list row directly.
-            Control.CheckForIllegalCrossThreadCalls = false;
             TcpClient tcpclnt;
 
             try
             {
-                item.SubItems[4].Text = "Connecting to address " +  clientIPAddr + ":" + clientPort;
-                item.ListView.Update();
+                TcpPollServer.Show(item, 4, "Connecting to address " +  clientIPAddr + ":" + clientPort);
                 // Connects synchronously; a SocketException marks the row as Error and ends the
                 // method.
                 tcpclnt = new TcpClient(clientIPAddr, clientPort);
 
-                item.SubItems[4].Text = "Connected to device(" +  clientIPAddr + ":" + clientPort + ")";
-                item.EnsureVisible();
-                item.ListView.Update();
+                TcpPollServer.Show(item, 4, "Connected to device(" +  clientIPAddr + ":" + clientPort + ")");
+                item.ListView.Invoke(new MethodInvoker(item.EnsureVisible));
                 Thread.Sleep(500);
             }
             catch (SocketException)
             {
-                item.SubItems[4].Text = "Unable to connect to device...";
-                item.SubItems[3].Text = "Error";
+                TcpPollServer.Show(item, 4, "Unable to connect to device...");
+                TcpPollServer.Show(item, 3, "Error");
                 Thread.Sleep(500);
                 return;
             }
@@ -97,15 +92,18 @@ namespace CertFileTransfer2
                         }
                     }
                 }
+                if (looking)
+                    throw new IOException("The device closed the connection before its prompt.");
             }
             catch (Exception)
             {
-                item.SubItems[3].Text = "Error";
-                item.SubItems[4].Text = "Read Timeout...";
+                TcpPollServer.Show(item, 3, "Error");
+                TcpPollServer.Show(item, 4, "Read Timeout...");
+                tcpclnt.Close();
                 return;
             }
 
-            item.SubItems[4].Text = "Starting Server....";
+            TcpPollServer.Show(item, 4, "Starting Server....");
             Thread.Sleep(500);
 
             // start server
@@ -115,7 +113,7 @@ namespace CertFileTransfer2
             t_server = new Thread(new ThreadStart(tcpsrv.StartServer));
             t_server.Start();
 
-            item.SubItems[4].Text = "client sending command...";
+            TcpPollServer.Show(item, 4, "client sending command...");
             Thread.Sleep(500);
             // send command
             ASCIIEncoding asen = new ASCIIEncoding();

@@ -37,6 +37,27 @@ namespace CertFileTransfer2
             }
             return _ipAddresses;
 		}
+		private delegate void ShowHandler(ListViewItem item, int column, string text);
+
+		/// <summary>
+		/// Sets one column of the row and repaints the list, on the thread that owns the list.
+		/// </summary>
+		internal static void Show(ListViewItem item, int column, string text)
+		{
+			if (item.ListView.InvokeRequired)
+			{
+				item.ListView.Invoke(new ShowHandler(Show), new object[] { item, column, text });
+				return;
+			}
+			item.SubItems[column].Text = text;
+			item.ListView.Update();
+		}
+
+		private void Uncheck()
+		{
+			item.Checked = false;
+		}
+
 		public TcpPollServer(string ipAddr, int port, FileInfo info, ref ListViewItem item)
 		{
 			this.ipAddr = ipAddr;
@@ -54,23 +75,18 @@ namespace CertFileTransfer2
 			FileStream fStream = fileInfo.OpenRead();
 			IPEndPoint ep = new IPEndPoint(IPAddress.Parse(ipAddr), port);
 			// Column 4 holds status text, column 3 the state and column 2 the byte count.
-			item.SubItems[4].Text = "Starting Server(" + ipAddr + ":" + port + ")";
-			item.ListView.Update();
+			Show(item, 4, "Starting Server(" + ipAddr + ":" + port + ")");
 
 			Socket server = new Socket(AddressFamily.InterNetwork,
 				SocketType.Stream, ProtocolType.Tcp);
 			server.Bind(ep);
 			server.Listen(10);
 
-			// The row is updated from whatever thread runs this method, so the cross-thread check
-			// is switched off for the whole process.
-			Control.CheckForIllegalCrossThreadCalls = false;
 			count = 0;
 			while (true)
 			{
 				count++;
-				item.SubItems[4].Text = "Waiting for connection (" + count + ")...";
-				item.ListView.Update();
+				Show(item, 4, "Waiting for connection (" + count + ")...");
 				bool readble;
 				try
 				{
@@ -81,14 +97,14 @@ namespace CertFileTransfer2
 						break;
 					else if (count > 10)
 					{
-						item.SubItems[3].Text = "Error";
-						item.SubItems[4].Text = "Time Exceeded... Shutting down...";
-						item.ListView.Update();
+						Show(item, 3, "Error");
+						Show(item, 4, "Time Exceeded... Shutting down...");
 						server.Shutdown(SocketShutdown.Both);
 					}
 				}
 				catch (SocketException)
 				{
+					fStream.Close();
 					server.Close();
 					return;
 				}
@@ -97,9 +113,8 @@ namespace CertFileTransfer2
 			Socket client = server.Accept();
 			IPEndPoint clientInfo = (IPEndPoint) client.RemoteEndPoint;
 
-			item.SubItems[3].Text = "Connected";
-			item.SubItems[4].Text = "Connected with " + clientInfo.Address + " at port " + clientInfo.Port + ".";
-			item.ListView.Update();
+			Show(item, 3, "Connected");
+			Show(item, 4, "Connected with " + clientInfo.Address + " at port " + clientInfo.Port + ".");
 
 			// The header has no length prefix or terminator, so the receiver must split it from
 			// the file bytes by the final ";" of the filesize field.
@@ -109,33 +124,43 @@ namespace CertFileTransfer2
 			sendBuffer = encoding.GetBytes(headerInfo);
 			// The header length is counted in characters, which equals the byte count only because
 			// ASCII encodes one byte per character.
-			client.Send(sendBuffer, headerInfo.Length, SocketFlags.None);
-
-			int read;
-			int sent = 0;
-			// The buffer here is the header's byte array, so each file chunk is limited to the
-			// header's length rather than 1024 bytes.
-			read = fStream.Read(sendBuffer, 0, sendBuffer.Length);
-			item.SubItems[2].Text = sent + " bytes of " + fSize + " sent.";
-			item.ListView.Update();
-			while (read > 0)
+			try
 			{
-				sent += read;
-				client.Send(sendBuffer, read, SocketFlags.None);
-				item.SubItems[2].Text = sent + " bytes of " + fSize + " sent.";
-				item.ListView.Update();
+				client.Send(sendBuffer, headerInfo.Length, SocketFlags.None);
+
+				int read;
+				int sent = 0;
+				// The buffer here is the header's byte array, so each file chunk is limited to the
+				// header's length rather than 1024 bytes.
 				read = fStream.Read(sendBuffer, 0, sendBuffer.Length);
+				Show(item, 2, sent + " bytes of " + fSize + " sent.");
+				while (read > 0)
+				{
+					sent += read;
+					client.Send(sendBuffer, read, SocketFlags.None);
+					Show(item, 2, sent + " bytes of " + fSize + " sent.");
+					read = fStream.Read(sendBuffer, 0, sendBuffer.Length);
+				}
+			}
+			catch (SocketException)
+			{
+				// The receiver went away during the transfer.
+				fStream.Close();
+				client.Close();
+				server.Close();
+				Show(item, 3, "Error");
+				Show(item, 4, "Transfer failed...");
+				return;
 			}
 			fStream.Close();
 
-			item.SubItems[4].Text = "Disconnected from " + clientInfo.Address;
+			Show(item, 4, "Disconnected from " + clientInfo.Address);
 			client.Close();
 			server.Close();
 		
-			item.Checked = false;
-			item.SubItems[3].Text = "Completed";
-			item.SubItems[4].Text = "Download completed successfully.";
-			item.ListView.Update();
+			item.ListView.Invoke(new MethodInvoker(Uncheck));
+			Show(item, 3, "Completed");
+			Show(item, 4, "Download completed successfully.");
 		}
 	}
 }

@@ -15,15 +15,20 @@ namespace CertFileTransfer2.Tests
     {
         private MainForm form = new MainForm();
         private string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        private TcpListener device;
 
         public MainFormTests()
         {
+            // A row or button touched off the window's thread throws.
+            Control.CheckForIllegalCrossThreadCalls = true;
             Directory.CreateDirectory(folder);
             form.Show();
         }
 
         public void Dispose()
         {
+            if (device != null)
+                device.Stop();
             form.Close();
             Directory.Delete(folder, true);
         }
@@ -103,6 +108,16 @@ namespace CertFileTransfer2.Tests
             Find("comboBoxServer").Text = "127.0.0.1";
             Find("textBoxCertFile").Text = cert;
             Click("buttonSend");
+        }
+
+        // Plays the device at the address: sends it the certificate and accepts the program's connection.
+        private Socket Answer(string ipAddr, string cert)
+        {
+            device = new TcpListener(IPAddress.Parse(ipAddr), 23);
+            device.Start();
+            ClickSend(cert, ipAddr);
+            Pump(device.Pending, 10);
+            return device.AcceptSocket();
         }
 
         private Process StartDevice(string ipAddr)
@@ -189,6 +204,8 @@ namespace CertFileTransfer2.Tests
                 Assert.Equal("Download completed successfully.", item.SubItems[4].Text);
                 Assert.False(item.Checked);
             }
+            // Nothing switched the cross-thread check off for the transfer.
+            Assert.True(Control.CheckForIllegalCrossThreadCalls);
         }
 
         [Fact]
@@ -203,23 +220,38 @@ namespace CertFileTransfer2.Tests
         [Fact]
         public void SendToADeviceThatNeverFetchesTheFileTimesOut()
         {
-            TcpListener device = new TcpListener(IPAddress.Parse("127.0.0.4"), 23);
-            device.Start();
-            try
-            {
-                ClickSend(WriteFile("device.pem", "certificate"), "127.0.0.4");
-                Pump(device.Pending, 10);
-                Socket prompt = device.AcceptSocket();
-                prompt.Send(Encoding.ASCII.GetBytes(">"));
-                Pump(SendEnabled, 30);
-                prompt.Close();
-            }
-            finally
-            {
-                device.Stop();
-            }
+            Answer("127.0.0.4", WriteFile("device.pem", "certificate")).Send(Encoding.ASCII.GetBytes(">"));
+            Pump(SendEnabled, 30);
             Assert.Equal("Error", Devices.Items[0].SubItems[3].Text);
             Assert.Equal("Time Exceeded... Shutting down...", Devices.Items[0].SubItems[4].Text);
+        }
+
+        [Fact]
+        public void SendToADeviceThatClosesBeforeItsPromptMarksTheRowAsError()
+        {
+            Answer("127.0.0.5", WriteFile("device.pem", "certificate")).Close();
+            Pump(SendEnabled, 10);
+            Assert.Equal("Error", Devices.Items[0].SubItems[3].Text);
+            Assert.Equal("Read Timeout...", Devices.Items[0].SubItems[4].Text);
+        }
+
+        [Fact]
+        public void SendToADeviceThatDropsTheTransferMarksTheRowAsError()
+        {
+            Socket prompt = Answer("127.0.0.6", WriteFile("device.pem", new string('x', 100000)));
+            prompt.Send(Encoding.ASCII.GetBytes(">"));
+            Pump(delegate { return prompt.Available > 0; }, 10);
+            // Fetches the first bytes and resets the connection, off the window's thread.
+            new Thread(delegate()
+            {
+                Socket fetch = new TcpClient("127.0.0.1", 31319).Client;
+                fetch.Receive(new byte[10]);
+                fetch.LingerState = new LingerOption(true, 0);
+                fetch.Close();
+            }).Start();
+            Pump(SendEnabled, 30);
+            Assert.Equal("Error", Devices.Items[0].SubItems[3].Text);
+            Assert.Equal("Transfer failed...", Devices.Items[0].SubItems[4].Text);
         }
 
         [Fact]
