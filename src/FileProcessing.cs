@@ -85,7 +85,6 @@ namespace CertFileTransfer2
 		/// </summary>
 		public static string StripSpaces(string txt)
 		{
-			char[] strArray = new char[txt.Length];
 			// Starts at a capacity of 25 and grows as needed; only the plain space character is
 			// removed, not tabs.
 			StringBuilder p = new StringBuilder(25);
